@@ -35,7 +35,11 @@ namespace UsMon
             sPort.ReadBufferSize = 16;
             sPort.WriteTimeout = 120;
             sPort.ReadTimeout = 120;
-            sPort.ReceivedBytesThreshold = 13;
+            try
+            {
+                sPort.ReceivedBytesThreshold = 13;
+            }
+            catch (NotImplementedException) { }
             sPort.WriteBufferSize = 8;
             sPort.DataReceived += new SerialDataReceivedEventHandler(sPortDataReceived);
 

@@ -1,0 +1,36 @@
+/* Stand-in for a serial port's modem lines on a pty: Mono's SerialPort sets DTR and RTS when it
+   opens a port, and a pty answers those ioctls with ENOTTY. Loaded with LD_PRELOAD, this makes
+   TIOCMGET, TIOCMSET, TIOCMBIS and TIOCMBIC succeed (no line set) where the real call fails with
+   ENOTTY; every other call goes through unchanged. */
+#define _GNU_SOURCE
+#include <dlfcn.h>
+#include <errno.h>
+#include <stdarg.h>
+#include <sys/ioctl.h>
+
+int ioctl(int fd, unsigned long request, ...)
+{
+    static int (*real_ioctl)(int, unsigned long, ...);
+    va_list args;
+    void *arg;
+    int result;
+
+    va_start(args, request);
+    arg = va_arg(args, void *);
+    va_end(args);
+    if (!real_ioctl)
+    {
+        real_ioctl = (int (*)(int, unsigned long, ...))dlsym(RTLD_NEXT, "ioctl");
+    }
+    result = real_ioctl(fd, request, arg);
+    if (result == -1 && errno == ENOTTY
+        && (request == TIOCMGET || request == TIOCMSET || request == TIOCMBIS || request == TIOCMBIC))
+    {
+        if (request == TIOCMGET)
+        {
+            *(int *)arg = 0;
+        }
+        return 0;
+    }
+    return result;
+}

@@ -39,6 +39,8 @@ namespace UsMon
                 // Receive calls on this socket throw a SocketException after 3000 ms without data
                 // instead of blocking forever.
                 client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReceiveTimeout, 3000);                    
+                // Mono turns address reuse on for every socket; off, a taken port fails Bind as on Windows.
+                client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, false);
                 
             if (localIPs[i].AddressFamily == AddressFamily.InterNetwork)
                 {                    

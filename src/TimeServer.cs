@@ -54,9 +54,7 @@ namespace UsMon
         {
             get
             {
-                // The cast to short wraps after 32767 ms, so long gaps without sync read as wrong
-                // or negative values.
-                return (short)(czasOdOstatniejPoprawnejSync.ElapsedMilliseconds) ;
+                return (short)Math.Min(czasOdOstatniejPoprawnejSync.ElapsedMilliseconds, short.MaxValue);
             }
         }
 

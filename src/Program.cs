@@ -20,12 +20,18 @@ namespace UsMon
             watekSerwera.Start();
             while (true)
             {
-                Thread.Sleep(1000);
                 if (timeServer.CzasPoprawny)
                 {
                     DateTime czasWyslany = timeServer.UsReferenceTime;
                     timeClient.ClientSocket.Send(timeClient.ConstructEpochTimeFrame(czasWyslany));
                     Console.WriteLine("{0:yyyy-MM-dd HH:mm:ss.fff} -> {1}", czasWyslany, timeClient.ZdalnySerwer);
+                    Thread.Sleep(1000);
+                }
+                else
+                {
+                    // The time reads invalid for a few polls after each step of a second, so a
+                    // fixed one-second beat could keep falling into that gap.
+                    Thread.Sleep(10);
                 }
             }
         }

@@ -27,8 +27,11 @@ namespace UsMon.Tests
             Assert.Equal(new byte[] { 0x3A, 0x39, 0x46, 0x0D, 0x00 }, timeServer.UsTimeStamp.Take(5));
             Assert.InRange(timeServer.MsOdOstatniejSynchronizacji, (short)0, (short)999);
 
+            // CzasPoprawny also dips for a few polls after each second, so the silence is given
+            // several read timeouts before it is read.
             zrodlo.PrzelaczCisze();
-            Assert.True(Czekaj(() => !timeServer.CzasPoprawny, 2000));
+            Thread.Sleep(500);
+            Assert.False(timeServer.CzasPoprawny);
             Assert.Equal(new byte[] { 0x00 }.Concat(Enumerable.Repeat((byte)0xFF, 12)), timeServer.UsTimeStamp);
             zrodlo.PrzelaczCisze();
             Assert.True(Czekaj(() => timeServer.CzasPoprawny, 5000));

@@ -20,13 +20,14 @@ namespace UsMon.Tests
         public TimeSourceStub(DateTime zegar)
         {
             string katalog = AppDomain.CurrentDomain.BaseDirectory;
-            while (!File.Exists(Path.Combine(katalog, "stubs", "timesource.py")))
+            string skrypt;
+            while (!File.Exists(skrypt = Path.Combine(katalog, "stubs", "timesource.py")))
             {
                 katalog = Path.GetDirectoryName(katalog.TrimEnd('/'));
             }
             Link = Path.Combine(Path.GetTempPath(), "usmon-" + Guid.NewGuid().ToString("N"));
             proces = Process.Start(new ProcessStartInfo("python3", string.Format("\"{0}\" \"{1}\" \"{2:yyyy-MM-dd HH:mm:ss}\"",
-                Path.Combine(katalog, "stubs", "timesource.py"), Link, zegar)) { UseShellExecute = false });
+                skrypt, Link, zegar)) { UseShellExecute = false });
             for (int i = 0; i < 50 && !File.Exists(Link); i++)
             {
                 Thread.Sleep(100);

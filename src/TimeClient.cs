@@ -33,8 +33,12 @@ namespace UsMon
             for(int i=0;i<localIPs.Length;i++)
             {
                 bool czyPetlic = true;
-                // A new socket is made on every pass, so a failed attempt leaves nothing bound for
-                // the next one.
+                // The socket of a failed pass is closed and a new one is made, so a failed attempt
+                // leaves nothing bound for the next one.
+                if (client != null)
+                {
+                    client.Close();
+                }
                 client = new Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);	
                 // Receive calls on this socket throw a SocketException after 3000 ms without data
                 // instead of blocking forever.

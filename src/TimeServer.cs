@@ -94,7 +94,7 @@ namespace UsMon
             {
                 try
                 {
-                    sPort.BaseStream.Flush();
+                    sPort.DiscardInBuffer();
                     sPort.Write(PytanieEmisjaCzasu, 0, 5);
                     // Frame is read one byte at a time so a ReadTimeout (120 ms) on any byte ends
                     // this attempt; bytes already stored stay in usTimeFrame.
@@ -120,8 +120,21 @@ namespace UsMon
                 if (sPort.IsOpen)
                 {
                     bool breakingOut = false;
-                    sPort.BaseStream.Flush();
-                    sPort.Write(PytanieEmisjaCzasu, 0, 5);
+                    try
+                    {
+                        // Bytes of a reply that came after a read timeout are dropped, so the
+                        // next reply starts at byte 0 of the frame.
+                        sPort.DiscardInBuffer();
+                        sPort.Write(PytanieEmisjaCzasu, 0, 5);
+                    }
+                    catch
+                    {
+                        // A write timeout or a line that is gone marks the time invalid; as in the
+                        // start-up loop, the request is repeated a second later.
+                        serwerAktywny = false;
+                        Thread.Sleep(1000);
+                        continue;
+                    }
                     for (int i = 0; i < 13; i++)
                     {
                         try

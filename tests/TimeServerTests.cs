@@ -2,6 +2,7 @@ using System;
 using System.Diagnostics;
 using System.Linq;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace UsMon.Tests
@@ -15,9 +16,7 @@ namespace UsMon.Tests
             TimeSourceStub zrodlo = new TimeSourceStub(zegar);
             Stopwatch odStartu = Stopwatch.StartNew();
             TimeServer timeServer = new TimeServer(zrodlo.Link);
-            Thread watekSerwera = new Thread(timeServer.UsTimeRequest);
-            watekSerwera.IsBackground = true;
-            watekSerwera.Start();
+            Task odpytywanie = Task.Run(() => timeServer.UsTimeRequest());
 
             Assert.True(Czekaj(() => timeServer.CzasPoprawny, 5000));
             Assert.True(Czekaj(() => odStartu.ElapsedMilliseconds > 4000 && timeServer.CzasPoprawny, 5000));
@@ -29,12 +28,23 @@ namespace UsMon.Tests
 
             // CzasPoprawny also dips for a few polls after each second, so the silence is given
             // several read timeouts before it is read.
-            zrodlo.PrzelaczCisze();
+            zrodlo.Sygnal("USR1");
             Thread.Sleep(500);
             Assert.False(timeServer.CzasPoprawny);
             Assert.Equal(new byte[] { 0x00 }.Concat(Enumerable.Repeat((byte)0xFF, 12)), timeServer.UsTimeStamp);
-            zrodlo.PrzelaczCisze();
+            zrodlo.Sygnal("USR1");
             Assert.True(Czekaj(() => timeServer.CzasPoprawny, 5000));
+
+            // The tail of a late reply is still on the line when the next request goes out.
+            zrodlo.Sygnal("USR2");
+            Thread.Sleep(500);
+            Assert.True(Czekaj(() => timeServer.CzasPoprawny, 5000));
+
+            // A line that is gone makes the time invalid and does not end the polling.
+            zrodlo.Sygnal("TERM");
+            Thread.Sleep(500);
+            Assert.False(timeServer.CzasPoprawny);
+            Assert.False(odpytywanie.IsCompleted);
         }
 
         private static bool Czekaj(Func<bool> warunek, int ms)

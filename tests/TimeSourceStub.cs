@@ -36,9 +36,12 @@ namespace UsMon.Tests
 
         public string Link { get; private set; }
 
-        public void PrzelaczCisze()
+        /// <summary>
+        /// USR1 toggles the stand-in silent, USR2 splits its next reply, TERM ends it.
+        /// </summary>
+        public void Sygnal(string nazwa)
         {
-            Process.Start(new ProcessStartInfo("kill", "-USR1 " + proces.Id) { UseShellExecute = false }).WaitForExit();
+            Process.Start(new ProcessStartInfo("kill", "-" + nazwa + " " + proces.Id) { UseShellExecute = false }).WaitForExit();
         }
     }
 }

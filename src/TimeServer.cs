@@ -242,7 +242,6 @@ namespace UsMon
                 var upyneloOdZegaraRef = stoper.ElapsedMilliseconds;
                 stoper.Reset();
                 stoper.Start();
-                var roznica = (czasAktualnejSekundy - czasPoprzedniejSekundy);
                 // A one-second step counts as locked when the stopwatch since the last step reads
                 // 950-1050 ms; then the reference is re-anchored to this second.
                 if ((upyneloOdZegaraRef > 950) && (upyneloOdZegaraRef < 1050))
@@ -257,7 +256,6 @@ namespace UsMon
                         }
                     }
                     usReferenceTime = dtTest[iTabWeryfikacjiDaty];
-                    var devValue = String.Format("{0}.{1:000}", usReferenceTime.ToLongTimeString(), usReferenceTime.Millisecond);
                     czasOdOstatniejPoprawnejSync.Reset();
                     czasOdOstatniejPoprawnejSync.Start();
                     return true;

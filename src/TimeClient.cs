@@ -29,7 +29,6 @@ namespace UsMon
             set = UsMon.Properties.Settings.Default;           
             IPAddress[] localIPs;
             localIPs = Dns.GetHostAddresses(Dns.GetHostName());
-            localIPs = Dns.GetHostAddresses(Dns.GetHostName());
             for(int i=0;i<localIPs.Length;i++)
             {
                 bool czyPetlic = true;

@@ -85,7 +85,7 @@ namespace UsMon
                                 client.Bind(lepIp);
                                 czyPetlic = false;
                             }
-                            catch (System.Exception e)
+                            catch (System.Exception)
                             {
                                 iLicz++;
                                 lepIp.Port = localPort + iLicz;
@@ -96,11 +96,11 @@ namespace UsMon
                         // address and datagrams from other sources are filtered out.
                         client.Connect(ipEndPoint);
                     }
-                    catch (SocketException exSocket)
+                    catch (SocketException)
                     {
                         continue;
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
                         continue;
                     }

@@ -70,10 +70,10 @@ namespace UsMon
                     }                    
                     try
                     {
-                        IPAddress broadcast = IPAddress.Parse(set.IpAddress);
+                        IPAddress adresSerwera = IPAddress.Parse(set.IpAddress);
 
                         port = set.UdpPort;
-                        ipEndPoint = new IPEndPoint(broadcast, port);
+                        ipEndPoint = new IPEndPoint(adresSerwera, port);
 
                         // Steps up from localPort one port per failed Bind (9054, 9055, ...) until
                         // Bind succeeds. iLicz is a field, so the offset carries over into later
